@@ -1,0 +1,13 @@
+namespace Cyriren.SearchEngine.Internals;
+
+internal class DocumentEntity
+{
+    public Guid Id { get; set; }
+    public Guid[] Holders { get; set; } = [];
+    public TokenEntity[] Tokens { get; set; } = [];
+
+    public override string ToString()
+    {
+        return $"Document '{Id}'";
+    }
+}

@@ -1,0 +1,46 @@
+namespace Cyriren.SearchEngine.Queries;
+
+public sealed class StringEqualsQuery : Query
+{
+    private static readonly int _hashBase = Guid.NewGuid().GetHashCode();
+
+    /// <summary>
+    /// Null arguments are rejected; empty strings are allowed.
+    /// </summary>
+    public StringEqualsQuery(string tokenName, string value)
+    {
+        TokenName = tokenName ?? throw new ArgumentNullException(nameof(tokenName));
+        Value = value ?? throw new ArgumentNullException(nameof(value));
+    }
+
+    public string TokenName { get; }
+    public string Value { get; }
+
+    internal override void Visit(IQueryVisitor builder)
+    {
+        builder.Visit(this);
+    }
+
+    /// <summary>
+    /// Ordinal ignore-case hashing is paired with invariant-culture ignore-case Equals; the two
+    /// must stay consistent for hashing to hold.
+    /// </summary>
+    public override int GetHashCode()
+    {
+        return _hashBase
+                ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase)
+                ^ Value.GetHashCode(StringComparison.OrdinalIgnoreCase);
+    }
+
+    public override bool Equals(object? obj)
+    {
+        StringEqualsQuery? other = obj as StringEqualsQuery;
+
+        if (other is null)
+            return false;
+
+        // Non-short-circuit '&' evaluates both comparisons; the result matches '&&'.
+        return string.Equals(TokenName, other.TokenName, StringComparison.InvariantCultureIgnoreCase)
+                & string.Equals(Value, other.Value, StringComparison.InvariantCultureIgnoreCase);
+    }
+}

@@ -1,0 +1,34 @@
+namespace Cyriren.SearchEngine
+{
+    /// <summary>
+    /// Only WarmHit has a fixed value; adding members in the middle renumbers every later one.
+    /// </summary>
+    public enum QueryCacheEventKind
+    {
+        WarmHit = 0,
+        BuildThenHit,
+        Incompatible,
+        UnsupportedOperation,
+        UnsupportedCriterion,
+        UnsafeToken,
+        WrongIndex,
+        UnsupportedSource,
+        NoCoveringQuery,
+        LoadNotCovered,
+        RetryDeferred,
+        BuildStarted,
+        BuildSucceeded,
+        Busy,
+        DocumentLimit,
+        MemoryLimit,
+        IncompleteSnapshot,
+        SourceChanged,
+        BuildTimeout,
+        BuildError,
+        Expired,
+        Capacity,
+        Reset,
+        Invalidated,
+        EmptyRequest
+    }
+}

@@ -1,0 +1,13 @@
+namespace Cyriren.SearchEngine
+{
+    /// <summary>
+    /// Auto is the default value.
+    /// </summary>
+    public enum TermSplitRule
+    {
+        Auto,
+        SpacesAndPunctuation,
+        Spaces,
+        Solid,
+    }
+}
