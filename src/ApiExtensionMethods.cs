@@ -4,8 +4,8 @@ using Cyriren.SearchEngine.Api;
 namespace Cyriren.SearchEngine;
 
 internal static class ApiExtensionMethods {
-	public static Token ToApi(this IToken self) {
-		return new Token {
+	public static Api.Token ToApi(this IToken self) {
+		return new Api.Token {
 			TokenName = self.Name,
 			ValueId = self.ValueId,
 			Holders = ConvertHolders(self.Holders),

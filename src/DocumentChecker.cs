@@ -143,14 +143,14 @@ namespace Cyriren.SearchEngine
             for (var i = 0; i < count; i++)
             {
                 var token = _tokens[i];
-                // None includes both limits. LeftIncludedRightExcluded includes only From, and
+                // Included includes both limits. LeftIncludedRightExcluded includes only From, and
                 // LeftExcludedRightIncluded includes only To. Any other value excludes both.
                 // Example: From=1, To=5, value 5 with LeftIncludedRightExcluded gives false.
                 if (token.DateTimeValue.HasValue && string.Equals(token.TokenName, query.TokenName, StringComparison.InvariantCultureIgnoreCase) &&
                     ((query.From < token.DateTimeValue.Value) ||
-                       (query.From == token.DateTimeValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.None || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded))) &&
+                       (query.From == token.DateTimeValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.Included || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded))) &&
                      ((query.To > token.DateTimeValue.Value) ||
-                      (query.To == token.DateTimeValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.None || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded))))
+                      (query.To == token.DateTimeValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.Included || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded))))
                 {
                     Result = true;
                     return;
@@ -168,9 +168,9 @@ namespace Cyriren.SearchEngine
                 var token = _tokens[i];
                 if (token.NumberValue.HasValue && string.Equals(token.TokenName, query.TokenName, StringComparison.InvariantCultureIgnoreCase) &&
                     ((query.From < token.NumberValue.Value) ||
-                       (query.From == token.NumberValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.None || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded))) &&
+                       (query.From == token.NumberValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.Included || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded))) &&
                      ((query.To > token.NumberValue.Value) ||
-                      (query.To == token.NumberValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.None || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded))))
+                      (query.To == token.NumberValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.Included || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded))))
                 {
                     Result = true;
                     return;
@@ -278,9 +278,9 @@ namespace Cyriren.SearchEngine
                 var token = _tokens[i];
                 if (token.DecimalValue.HasValue && string.Equals(token.TokenName, query.TokenName, StringComparison.InvariantCultureIgnoreCase) &&
                     ((query.From < token.DecimalValue.Value) ||
-                       (query.From == token.DecimalValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.None || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded))) &&
+                       (query.From == token.DecimalValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.Included || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded))) &&
                      ((query.To > token.DecimalValue.Value) ||
-                      (query.To == token.DecimalValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.None || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded))))
+                      (query.To == token.DecimalValue.Value && (query.RangeLimitsInclusion == RangeLimitsInclusion.Included || query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded))))
                 {
                     Result = true;
                     return;

@@ -48,7 +48,7 @@ public interface ISearchEngine
     }
 
     /// <summary>
-    /// Default that does no maintenance: Performed is false, no before or after state and zero
+    /// Default that does no maintenance: Supported is false, no before or after state and zero
     /// duration, so callers can call it on any engine without a type check.
     /// </summary>
     Task<MaintainResponse> Maintain(
@@ -57,13 +57,13 @@ public interface ISearchEngine
     {
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new MaintainResponse(
-            Performed: false,
-            Reason: null,
+            Supported: false,
+            IndexName: null,
             Before: null,
             After: null,
-            DurationTicks: 0,
-            FastPath: false,
-            DurationMilliseconds: 0));
+            RemovedTokens: 0,
+            Repacked: false,
+            Seconds: 0));
     }
 }
 

@@ -6,7 +6,7 @@ public class TokensRequest
     /// <summary>
     /// Unless set, sorting is ascending by ValueId and Count is zero.
     /// </summary>
-    public TokenSortField SortField { get; set; } = TokenSortField.ValueId;
+    public TokenSortField SortField { get; set; } = TokenSortField.NotSpecified;
     public SortDirection SortDirection { get; set; } = SortDirection.Ascending;
     public int Count { get; set; } = 0;
 }

@@ -1,6 +1,6 @@
-using Cyriren.SearchEngine.Api;
 
 namespace Cyriren.SearchEngine.Caching;
+using Cyriren.SearchEngine.Api;
 
 /// <summary>
 /// A cached document, validated once, from which per-profile views are cut.

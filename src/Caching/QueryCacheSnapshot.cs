@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Cyriren.SearchEngine.Api;
 using Cyriren.SearchEngine.PublicInMemory;
 
 namespace Cyriren.SearchEngine.Caching;
+using Cyriren.SearchEngine.Api;
 
 internal sealed class QueryCacheSnapshot
 {

@@ -1,12 +1,12 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Diagnostics.Metrics;
-using Cyriren.SearchEngine.Api;
 using Cyriren.SearchEngine.Internals;
 using Cyriren.SearchEngine.Queries;
 using Cyriren.SearchEngine.ScalarTokens;
 
 namespace Cyriren.SearchEngine.Caching;
+using Cyriren.SearchEngine.Api;
 
 // Exact, immutable document cache.
 internal sealed class QueryCachingEngine : ISearchEngine
@@ -463,7 +463,7 @@ internal sealed class QueryCachingEngine : ISearchEngine
             var needsCapture = false;
             lock (_sync) needsCapture = _entries.Values.Any(e => e.Snapshot is not null);
             var before = _capability?.QueryCacheRevision ?? 0;
-            Rest.QueryCacheDocument[]? committed = null;
+            Api.QueryCacheDocument[]? committed = null;
             T result;
             try
             {
@@ -512,7 +512,7 @@ internal sealed class QueryCachingEngine : ISearchEngine
         lock (_sync) foreach (var entry in _entries.Values.ToArray()) Remove(entry);
     }
 
-    private async Task Refresh(Guid[] ids, Rest.QueryCacheDocument[] committed)
+    private async Task Refresh(Guid[] ids, Api.QueryCacheDocument[] committed)
     {
         Trim();
         Entry[] entries;
@@ -586,7 +586,7 @@ internal sealed class QueryCachingEngine : ISearchEngine
         if (_capability!.QueryCacheRevision != revision) Clear();
     }
 
-    private static bool SharedTokenChanged(Entry[] entries, Rest.QueryCacheDocument[] committed)
+    private static bool SharedTokenChanged(Entry[] entries, Api.QueryCacheDocument[] committed)
     {
         var current = committed.SelectMany(d => d.Document.Tokens).GroupBy(t => t.Id)
             .ToDictionary(g => g.Key, g => g.Last());

@@ -5,9 +5,9 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Cyriren.SearchEngine.Api;
 
 namespace Cyriren.SearchEngine.EngineMigraion;
+using Cyriren.SearchEngine.Api;
 
 /// <summary>Primary-authoritative migration dispatcher. Write paths are serialised until primary commits; queue entries record lamport sequence so later whole-document writes can safely supersede obsolete slave writes, and the background task applies the same stream to the legacy engine.</summary>
 internal sealed class MigrationEngine : ISearchEngine, IAsyncDisposable

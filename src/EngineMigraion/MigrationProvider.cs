@@ -1,7 +1,7 @@
 using System.Text.Json;
-using Cyriren.SearchEngine.Api;
 
 namespace Cyriren.SearchEngine.EngineMigraion;
+using Cyriren.SearchEngine.Api;
 
 /// <summary>
 /// Stellt eine schreibende Primäre sowie eine historisch kompatible Legacy-Instanz dar.

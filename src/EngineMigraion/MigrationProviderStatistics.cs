@@ -1,27 +1,6 @@
 namespace Cyriren.SearchEngine.EngineMigraion;
 
 /// <summary>
-/// Gibt die Phase an, in der die Legacy-Replikation fehlgeschlagen ist.
-/// </summary>
-public enum MigrationFailureStage
-{
-    /// <summary>
-    /// Die Legacy-Änderung ist fehlgeschlagen.
-    /// </summary>
-    Apply,
-
-    /// <summary>
-    /// Der Korrektheitsvergleich ist fehlgeschlagen.
-    /// </summary>
-    Compare,
-
-    /// <summary>
-    /// Die automatische Wiederherstellung der Legacy-Instanz ist fehlgeschlagen.
-    /// </summary>
-    Recovery
-}
-
-/// <summary>
 /// Beschreibt die erste Störung der asynchronen Legacy-Replikation.
 /// </summary>
 public sealed record MigrationFailure(

@@ -6,6 +6,13 @@ namespace Cyriren.SearchEngine.EngineMigraion;
 /// </summary>
 public sealed class MigrationReplicationException : InvalidOperationException
 {
+    public MigrationReplicationException(MigrationFailure failure, bool primaryWriteCompleted = false)
+        : base($"Legacy replication stopped at {failure.Operation} on '{failure.IndexName}'.", failure.Error)
+    {
+        Failure = failure;
+        PrimaryWriteCompleted = primaryWriteCompleted;
+    }
+
     /// <summary>
     /// Replikationsstörung.
     /// </summary>

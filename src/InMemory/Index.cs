@@ -1,16 +1,21 @@
-using Cyriren.SearchEngine.Api;
 using Cyriren.SearchEngine.Internals;
 using Cyriren.SearchEngine.PublicInMemory;
 using Cyriren.SearchEngine.Queries;
+using Cyriren.SearchEngine.ScalarTokens;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 
 namespace Cyriren.SearchEngine.InMemory;
+using Cyriren.SearchEngine.Api;
 
 internal partial class Index
 {
     internal const int PublicHolderId = 1;
+    /// <summary>
+    /// Internal id of the placeholder document with an empty Guid, the first document of each index.
+    /// </summary>
+    internal const int WellKnownDocumentId = 0;
 
     /// <summary>
     /// The holder counter starts at PublicHolderId, so the first new holder gets id 2 and never
@@ -401,7 +406,7 @@ internal partial class Index
             }
             // The well-known document is excluded from counts; it holds no tokens but is handled
             // so counts stay correct if it appears.
-            return documents.Contains(DocumentEntity.WellKnownDocumentId) ?
+            return documents.Contains(WellKnownDocumentId) ?
                 documents.Count - 1 :
                 documents.Count;
         }
@@ -431,10 +436,10 @@ internal partial class Index
         if (union == null)
         {
             return filteredDocuments == null ?
-                first.Count - (first.Contains(DocumentEntity.WellKnownDocumentId) ? 1 : 0) :
+                first.Count - (first.Contains(WellKnownDocumentId) ? 1 : 0) :
                 CountFilteredDocuments(first, filteredDocuments);
         }
-        union.Remove(DocumentEntity.WellKnownDocumentId);
+        union.Remove(WellKnownDocumentId);
         if (filteredDocuments != null)
         {
             union.IntersectWith(filteredDocuments);
@@ -454,7 +459,7 @@ internal partial class Index
             var (smaller, larger) = other.Count <= filter.Count ? (other, filter) : (filter, other);
             foreach (var id in smaller)
             {
-                if (id != DocumentEntity.WellKnownDocumentId && larger.Contains(id))
+                if (id != WellKnownDocumentId && larger.Contains(id))
                 {
                     count++;
                 }
@@ -464,7 +469,7 @@ internal partial class Index
         {
             foreach (var id in array)
             {
-                if (id != DocumentEntity.WellKnownDocumentId && filter.Contains(id))
+                if (id != WellKnownDocumentId && filter.Contains(id))
                 {
                     count++;
                 }
@@ -474,7 +479,7 @@ internal partial class Index
         {
             foreach (var id in documents)
             {
-                if (id != DocumentEntity.WellKnownDocumentId && filter.Contains(id))
+                if (id != WellKnownDocumentId && filter.Contains(id))
                 {
                     count++;
                 }
@@ -796,7 +801,7 @@ internal partial class Index
             if (_publicOnly && (query == null || query is AllwaysQuery))
             {
                 return _publicDocumentIds!.Count - (_publicDocumentIds.Contains(
-                    DocumentEntity.WellKnownDocumentId) ? 1 : 0);
+                    WellKnownDocumentId) ? 1 : 0);
             }
             var documents = SearchDocuments(query, holders);
             return documents.Count;
@@ -1029,7 +1034,7 @@ internal partial class Index
     private HashSet<int> SearchDocuments(Query? query, int[] holders)
     {
         query = query == null ? null : ScalarStorage.Normalize(query);
-        var wellKnownDocument = DocumentEntity.WellKnownDocumentId;
+        var wellKnownDocument = WellKnownDocumentId;
         if (query == null)
         {
             var allDocuments = GetQueryResult(Query.AllwaysQuery, holders);
@@ -1584,16 +1589,16 @@ internal partial class Index
         }
         if (filter == null)
         {
-            return documents.Count - (documents.Contains(DocumentEntity.WellKnownDocumentId) ? 1 : 0);
+            return documents.Count - (documents.Contains(WellKnownDocumentId) ? 1 : 0);
         }
         if (documents is int[] single)
         {
-            return single[0] != DocumentEntity.WellKnownDocumentId && filter.Contains(single[0]) ? 1 : 0;
+            return single[0] != WellKnownDocumentId && filter.Contains(single[0]) ? 1 : 0;
         }
         var count = 0;
         foreach (var documentId in (HashSet<int>)documents)
         {
-            if (documentId != DocumentEntity.WellKnownDocumentId && filter.Contains(documentId))
+            if (documentId != WellKnownDocumentId && filter.Contains(documentId))
             {
                 count++;
             }
@@ -1704,7 +1709,7 @@ internal partial class Index
         int? tokenId = null;
         // A non-ValueId value is used directly as an internal token id, without checking the token
         // name.
-        if (!query.TokenId.IsValueId())
+        if (!SearchEngine.IsValueId(query.TokenId))
         {
             tokenId = (int)query.TokenId;
         }
@@ -1869,8 +1874,8 @@ internal partial class Index
 
     private HashSet<int> GetQueryResult(DecimalRangeQuery query, int[] holders)
     {
-        // Rejects an inverted range, and an equal-bounds range unless the inclusion mode is None.
-        if (query.From > query.To || (query.From == query.To && query.RangeLimitsInclusion != RangeLimitsInclusion.None))
+        // Rejects an inverted range, and an equal-bounds range unless both limits are included.
+        if (query.From > query.To || (query.From == query.To && query.RangeLimitsInclusion != RangeLimitsInclusion.Included))
         {
             return [];
         }
@@ -1880,14 +1885,14 @@ internal partial class Index
             return _emptyIntHashSet;
         }
         var tokens = definition.DecimalValueTokensIndex.EnumerateTokensBetween(query.From, query.To);
-        // From the inclusion checks, None behaves as both bounds included, added here to the
+        // Included adds both bounds, and a half-open mode one, to the
         // interior tokens from EnumerateTokensBetween.
-        if (query.RangeLimitsInclusion == RangeLimitsInclusion.None ||
+        if (query.RangeLimitsInclusion == RangeLimitsInclusion.Included ||
             query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded)
         {
             tokens = tokens.Concat(definition.DecimalValueTokensIndex.FindTokens(query.From));
         }
-        if (query.RangeLimitsInclusion == RangeLimitsInclusion.None ||
+        if (query.RangeLimitsInclusion == RangeLimitsInclusion.Included ||
             query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded)
         {
             tokens = tokens.Concat(definition.DecimalValueTokensIndex.FindTokens(query.To));
@@ -1897,7 +1902,7 @@ internal partial class Index
 
     private HashSet<int> GetQueryResult(NumberRangeQuery query, int[] holders)
     {
-        if (query.From > query.To || (query.From == query.To && query.RangeLimitsInclusion != RangeLimitsInclusion.None))
+        if (query.From > query.To || (query.From == query.To && query.RangeLimitsInclusion != RangeLimitsInclusion.Included))
         {
             return [];
         }
@@ -1907,12 +1912,12 @@ internal partial class Index
             return _emptyIntHashSet;
         }
         var tokens = definition.NumberValueTokensIndex.EnumerateTokensBetween(query.From, query.To);
-        if (query.RangeLimitsInclusion == RangeLimitsInclusion.None ||
+        if (query.RangeLimitsInclusion == RangeLimitsInclusion.Included ||
             query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded)
         {
             tokens = tokens.Concat(definition.NumberValueTokensIndex.FindTokens(query.From));
         }
-        if (query.RangeLimitsInclusion == RangeLimitsInclusion.None ||
+        if (query.RangeLimitsInclusion == RangeLimitsInclusion.Included ||
             query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded)
         {
             tokens = tokens.Concat(definition.NumberValueTokensIndex.FindTokens(query.To));
@@ -1922,7 +1927,7 @@ internal partial class Index
 
     private HashSet<int> GetQueryResult(DateTimeRangeQuery query, int[] holders)
     {
-        if (query.From > query.To || (query.From == query.To && query.RangeLimitsInclusion != RangeLimitsInclusion.None))
+        if (query.From > query.To || (query.From == query.To && query.RangeLimitsInclusion != RangeLimitsInclusion.Included))
         {
             return [];
         }
@@ -1932,12 +1937,12 @@ internal partial class Index
             return _emptyIntHashSet;
         }
         var tokens = definition.DateTimeValueTokensIndex.EnumerateTokensBetween(query.From, query.To);
-        if (query.RangeLimitsInclusion == RangeLimitsInclusion.None ||
+        if (query.RangeLimitsInclusion == RangeLimitsInclusion.Included ||
             query.RangeLimitsInclusion == RangeLimitsInclusion.LeftIncludedRightExcluded)
         {
             tokens = tokens.Concat(definition.DateTimeValueTokensIndex.FindTokens(query.From));
         }
-        if (query.RangeLimitsInclusion == RangeLimitsInclusion.None ||
+        if (query.RangeLimitsInclusion == RangeLimitsInclusion.Included ||
             query.RangeLimitsInclusion == RangeLimitsInclusion.LeftExcludedRightIncluded)
         {
             tokens = tokens.Concat(definition.DateTimeValueTokensIndex.FindTokens(query.To));

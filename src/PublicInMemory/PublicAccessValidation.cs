@@ -1,9 +1,10 @@
-using Cyriren.SearchEngine.Api;
 using System;
 using System.Collections.Generic;
 
 namespace Cyriren.SearchEngine.PublicInMemory
 {
+    using Cyriren.SearchEngine.Api;
+
     /// <summary>
     /// Checks input for the public in-memory engine: every holder given must be the public holder.
     /// </summary>
