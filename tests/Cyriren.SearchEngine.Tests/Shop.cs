@@ -9,6 +9,12 @@ public class Product
     public long Price { get; set; }
     public decimal Weight { get; set; }
     public DateTime Added { get; set; }
+    public Store Store { get; set; }
+}
+
+public class Store
+{
+    public string City { get; set; }
 }
 
 public class PricePatch
@@ -32,6 +38,9 @@ public static class Shop
             .Token(x => x.Price).Number(x => x).X
             .Token(x => x.Weight).Decimal(x => x).X
             .Token(x => x.Added).DateTime(x => x).X
+            .Component<Store>().Get(x => x.Store)
+                .Token(x => x.City).String(x => x).X
+            .X_component
             .Patch<PricePatch>()
                 .Id(x => x.ProductId)
                 .Token("Price").Value(x => x.Price).Number(x => x).X
@@ -43,7 +52,7 @@ public static class Shop
 
     public static Product[] Products() =>
     [
-        new() { Id = Guid.NewGuid(), Owners = [Alice], Name = "Red sports car", Color = "red", Price = 100, Weight = 1.5m, Added = new DateTime(2024, 1, 10) },
+        new() { Id = Guid.NewGuid(), Owners = [Alice], Name = "Red sports car", Color = "red", Price = 100, Weight = 1.5m, Added = new DateTime(2024, 1, 10), Store = new() { City = "Paris" } },
         new() { Id = Guid.NewGuid(), Owners = [Bob], Name = "Green garden chair", Color = "green", Price = 20, Weight = 3m, Added = new DateTime(2024, 2, 10) },
         new() { Id = Guid.NewGuid(), Name = "Blue sports bag", Color = "blue", Price = 50, Weight = 0.5m, Added = new DateTime(2024, 3, 10) },
     ];
