@@ -48,11 +48,17 @@ internal class InMemorySearchEngine : ISearchEngine, IQueryCacheMutationSource
 
     public Task<GetIndexStateResponse> GetIndexState(GetIndexStateRequest request, CancellationToken cancellationToken = default)
     {
-        var index = GetIndex(request.IndexName);
+        // As in the other engines, a numeric last segment of the name is the version, and a
+        // missing index has no versions.
+        if (!_indexes.TryGetValue(request.IndexName, out var index))
+        {
+            return Task.FromResult(new GetIndexStateResponse { IndexName = request.IndexName });
+        }
         var definitions = index.Definitions;
-        // The placeholder document is left out of the total, as of every count.
         var version = new IndexVersionState
         {
+            Version = int.TryParse(index.Name.Split('.')[^1], out var number) ? number : 1,
+            // The placeholder document is left out of the total, as of every count.
             TotalDocuments = index.TotalDocuments - 1,
             Tokens = [.. definitions.Select(x => new IndexTokenState
                 { TokenName = x.TokenName, TotalCount = x.UsageCount, TotalLinks = x.Statistic })]
@@ -61,6 +67,7 @@ internal class InMemorySearchEngine : ISearchEngine, IQueryCacheMutationSource
         {
             IndexName = index.Name,
             TokenNames = [.. definitions.Select(x => x.TokenName)],
+            IndexVersion = version.Version,
             Versions = request.FullState ? [version] : []
         });
     }

@@ -34,7 +34,7 @@ public static class Shop
             .Id(x => x.Id)
             .Holders(x => x.Owners)
             .TextToken(x => x.Name).X
-            .Token(x => x.Color).String(x => x).KnownValues("red", "green", "blue").X
+            .Token(x => x.Color).String(x => x).KnownValues("red", "green", "blue").Variable("warm", "Warm colors", t => t == "red").X
             .Token(x => x.Price).Number(x => x).X
             .Token(x => x.Weight).Decimal(x => x).X
             .Token(x => x.Added).DateTime(x => x).X
@@ -47,6 +47,13 @@ public static class Shop
             .X_patch
         .X_document
         .BuildIndexDefinition();
+
+    public static async Task<ISearchIndex> Index(SearchEngineProvider provider = null, params Product[] products)
+    {
+        var index = await (provider ?? SearchEngine.Providers.GetInMemoryProvider()).SetupIndex(Definition());
+        await index.PutDocuments(products.ToList());
+        return index;
+    }
 
     public static readonly Guid Alice = Guid.NewGuid(), Bob = Guid.NewGuid();
 
