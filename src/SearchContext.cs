@@ -16,7 +16,7 @@ internal sealed class SearchContext(SearchIndex index, Guid[] holders) : ISearch
     /// No names asked for means the tokens of every definition.
     /// </summary>
     private string[] TokenNames(IEnumerable<string>? names) =>
-        [.. names ?? index.TokenDefinitions.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase)];
+        names == null ? index.TokenNames : [.. names];
 
     private static IReadOnlyList<IDocumentEntry> ToEntries(Api.DocumentInfo[] documents, string[] names) =>
         [.. documents.Select(x => new DocumentEntry(x, names))];

@@ -21,6 +21,7 @@ internal sealed class SearchIndex : ISearchIndex
         // Built once: a document definition appends its component definitions on every call.
         _tokenDefinitions = [.. ((ISearchIndexDefinition)definition).BuildTokenDefinitions()];
         TokenDefinitions = new TokenDefinitionList(_tokenDefinitions);
+        TokenNames = [.. _tokenDefinitions.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase)];
         _publicOnly = engine is PublicInMemorySearchEngine;
         if (options.CachedQueries.Count > 0)
         {
@@ -36,6 +37,10 @@ internal sealed class SearchIndex : ISearchIndex
     public string Name => _definition.IndexName;
     public int VersionNumber => _definition.IndexVersionNumber;
     public TokenDefinitionList TokenDefinitions { get; }
+    /// <summary>
+    /// One name for the definitions that share it.
+    /// </summary>
+    internal string[] TokenNames { get; }
 
     /// <summary>
     /// Creates the engine index with the public Guid.Empty document, which carries the tokens that
@@ -46,7 +51,7 @@ internal sealed class SearchIndex : ISearchIndex
         await Engine.CreateIndex(new()
         {
             IndexName = EngineIndexName,
-            TokenNames = [.. _tokenDefinitions.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase)]
+            TokenNames = TokenNames
         }, cancellationToken);
         var knownTokens = _tokenDefinitions.SelectMany(x => x.GetKnownTokens() ?? []).ToList();
         await Engine.PutDocuments(new()

@@ -78,29 +78,35 @@ internal class InMemorySearchEngine : ISearchEngine, IQueryCacheMutationSource
     public async Task<PatchDocumentsResponse> PatchDocuments(PatchDocumentsRequest request, CancellationToken cancellationToken = default) =>
         new() { ProcessedDocumentsCount = await GetIndex(request.IndexName).PatchDocuments(request.DocumentsPatches, Committed) };
 
+    /// <summary>
+    /// Runs a write and captures the written documents while it is still committing.
+    /// </summary>
+    private async Task<(int Count, QueryCacheDocument[] Documents)> WithCacheState(string indexName,
+        IEnumerable<Guid> ids, string[] tokenNames, long maxEstimatedBytes, Func<Index, Action, Task<int>> write)
+    {
+        var index = GetIndex(indexName);
+        QueryCacheDocument[] documents = [];
+        var count = await write(index, () =>
+        {
+            Committed();
+            documents = index.CaptureCacheChanges(ids, tokenNames, maxEstimatedBytes);
+        });
+        return (count, documents);
+    }
+
     public async Task<QueryCacheMutationResult<PutDocumentsResponse>> PutDocumentsWithCacheState(
         PutDocumentsRequest request, string[] tokenNames, long maxEstimatedBytes, CancellationToken cancellationToken = default)
     {
-        var index = GetIndex(request.IndexName);
-        QueryCacheDocument[] documents = [];
-        var count = await index.PutDocuments(request.Documents, () =>
-        {
-            Committed();
-            documents = index.CaptureCacheChanges(request.Documents.Select(x => x.Id), tokenNames, maxEstimatedBytes);
-        });
+        var (count, documents) = await WithCacheState(request.IndexName, request.Documents.Select(x => x.Id),
+            tokenNames, maxEstimatedBytes, (index, committed) => index.PutDocuments(request.Documents, committed));
         return new(new() { ProcessedDocumentsCount = count }, documents);
     }
 
     public async Task<QueryCacheMutationResult<PatchDocumentsResponse>> PatchDocumentsWithCacheState(
         PatchDocumentsRequest request, string[] tokenNames, long maxEstimatedBytes, CancellationToken cancellationToken = default)
     {
-        var index = GetIndex(request.IndexName);
-        QueryCacheDocument[] documents = [];
-        var count = await index.PatchDocuments(request.DocumentsPatches, () =>
-        {
-            Committed();
-            documents = index.CaptureCacheChanges(request.DocumentsPatches.Select(x => x.Id), tokenNames, maxEstimatedBytes);
-        });
+        var (count, documents) = await WithCacheState(request.IndexName, request.DocumentsPatches.Select(x => x.Id),
+            tokenNames, maxEstimatedBytes, (index, committed) => index.PatchDocuments(request.DocumentsPatches, committed));
         return new(new() { ProcessedDocumentsCount = count }, documents);
     }
 
