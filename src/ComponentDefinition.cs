@@ -19,13 +19,13 @@ namespace Cyriren.SearchEngine
         public abstract void Build(IComponentDefinitionBuilder<DOCUMENT, COMPONENT> builder);
         internal bool IsBuilded { get; set; }
         /// <summary>
-        /// Each component token definition is wrapped so it reads from DOCUMENT through
-        /// GetComponents.
+        /// Each component token definition, and each of the components nested in this one, is
+        /// wrapped so it reads from DOCUMENT through GetComponents.
         /// </summary>
         IList<TokenDefinition<DOCUMENT>> IComponentDefinition<DOCUMENT>.BuildTokenDefinitions()
         {
             var result = new List<TokenDefinition<DOCUMENT>>();
-            foreach(var tokenDefinition in TokenDefinitions)
+            foreach(var tokenDefinition in TokenDefinitions.Concat(ComponentDefinitions.SelectMany(x => x.BuildTokenDefinitions())))
             {
                 result.Add(new TokenDefinitionWrapper(tokenDefinition, GetComponents));
             }

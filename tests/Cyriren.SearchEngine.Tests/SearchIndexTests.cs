@@ -70,6 +70,31 @@ public class SearchIndexTests
         Assert.False(index.GetSearchContext(Shop.Bob).CheckDocument(car, Query.AllwaysQuery));
     }
 
+    private record Address(string Zip);
+    private record Customer(string Country, Address Address);
+    private record Order(Guid Id, Customer Customer);
+
+    [Fact]
+    public async Task TokensOfANestedComponentAreIndexedAndChecked()
+    {
+        var index = await SearchEngine.Providers.GetInMemoryProvider().SetupIndex(SearchEngine.DeclareIndex("orders")
+            .Document<Order>().Id(x => x.Id)
+                .Component<Customer>().Get(x => x.Customer)
+                    .Token(x => x.Country).String(x => x).X
+                    .Component<Address>().Get(x => x.Address)
+                        .Token(x => x.Zip).String(x => x).X
+                    .X_component
+                .X_component
+            .X_document
+            .BuildIndexDefinition());
+        var order = new Order(Guid.NewGuid(), new Customer("FR", new Address("75001")));
+        await index.PutDocuments(new List<Order> { order, new(Guid.NewGuid(), new Customer("FR", new Address("75002"))) });
+        var context = index.GetSearchContext();
+        Assert.Equal([order.Id], (await context.SearchDocuments(d => d["Zip"] == "75001")).Select(x => x.DocumentId));
+        Assert.True(context.CheckDocument(order, Query.Build(d => d["Zip"] == "75001" & d["Country"] == "FR")));
+        Assert.False(context.CheckDocument(order, Query.Build(d => d["Zip"] == "75002")));
+    }
+
     [Fact]
     public async Task RemoveDocumentsAndChangeHolders()
     {
