@@ -43,16 +43,14 @@ public abstract class Query
                 throw new InvalidOperationException();
         }
         
-        // A pass can return null when every AND member was an always-match query, so null maps
-        // back to always-match here.
-        return query ?? AllwaysQuery;
+        return query;
     }
 
     /// <summary>
-    /// Returns null when every member was an always-match query, since those are skipped and the
-    /// AND operator treats null as "no condition yet".
+    /// Always-match members are skipped; when every member was one, the AND is the always-match
+    /// query.
     /// </summary>
-    private static Query? TransformAndQuery(AndQuery andQuery)
+    private static Query TransformAndQuery(AndQuery andQuery)
     {
         Query? result = null;
         foreach (var q in andQuery.Queries)
@@ -74,14 +72,14 @@ public abstract class Query
             else
                 throw new InvalidOperationException();
         }
-        return result;
+        return result ?? AllwaysQuery;
     }
     
     /// <summary>
     /// One always-match member makes the whole OR always match, and never-match members are
-    /// dropped.
+    /// dropped; when every member was one, the OR is the never-match query.
     /// </summary>
-    private static Query? TransformOrQuery(OrQuery orQuery)
+    private static Query TransformOrQuery(OrQuery orQuery)
     {
         Query? result = null;
         for (int i = 0; i < orQuery.Queries.Count; ++i)
@@ -131,7 +129,7 @@ public abstract class Query
                 throw new InvalidOperationException();
         }
         
-        return result;
+        return result ?? new NotQuery(new Queries.AllwaysQuery());
     }
     
     /// <summary>

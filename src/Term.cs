@@ -12,8 +12,7 @@ public static class Separators
 }
 
 /// <summary>
-/// Equality ignores case, but GetHashCode uses the case-sensitive string hash, so terms that differ
-/// only in case may land in different hash buckets.
+/// Equality and the hash both ignore case, so terms that differ only in case are one term.
 /// </summary>
 public readonly struct Term : IEquatable<Term>
 {
@@ -26,7 +25,7 @@ public readonly struct Term : IEquatable<Term>
 		Value = value;
 	}
 
-	public override int GetHashCode() => Value.GetHashCode() ^ SplitRule.GetHashCode();
+	public override int GetHashCode() => Value.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ SplitRule.GetHashCode();
 
 	public override bool Equals(object obj)
 	{
@@ -69,9 +68,9 @@ public static class TermExtensionMethods
 public sealed class TermsList : IReadOnlyCollection<Term>
 {
 	/// <summary>
-	/// Empty is a null reference, so every conversion below that returns Empty yields null.
+	/// The list with no terms, which every conversion below returns for a null or empty input.
 	/// </summary>
-	public static readonly TermsList Empty = default;
+	public static readonly TermsList Empty = new TermsList();
 	private static readonly int _hashBase = "Hash Base".GetHashCode();
 
 	public TermsList(IEnumerable<Term> terms)

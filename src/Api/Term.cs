@@ -9,7 +9,7 @@ public readonly struct Term : IEquatable<Term>
 
     public override int GetHashCode()
     {
-        return Value.GetHashCode() ^ SplitRule.GetHashCode();
+        return Value.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ SplitRule.GetHashCode();
     }
 
     /// <summary>

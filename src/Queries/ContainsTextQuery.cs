@@ -41,9 +41,8 @@ namespace Cyriren.SearchEngine.Queries
         /// <returns></returns>
         public override int GetHashCode()
         {
-            // Hashing ignores case ordinally while Equals uses invariant culture; both sides of
-            // each pair ignore case.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ Pattern.GetHashCode(StringComparison.OrdinalIgnoreCase);
+            // Hashing and Equals both use the invariant culture ignoring case.
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ Pattern.GetHashCode(StringComparison.InvariantCultureIgnoreCase);
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace Cyriren.SearchEngine.Queries
         {
             // The token name is hashed ignoring case, matching the case-insensitive comparison in
             // Equals.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ Value.GetHashCode();
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ Value.GetHashCode();
         }
 
         /// <summary>

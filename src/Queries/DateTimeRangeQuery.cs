@@ -72,7 +72,7 @@ namespace Cyriren.SearchEngine.Queries
         {
             // The inclusion mode is part of the hash, so ranges that differ only in included
             // bounds are different keys.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ From.GetHashCode() ^ To.GetHashCode() ^ RangeLimitsInclusion.GetHashCode();
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ From.GetHashCode() ^ To.GetHashCode() ^ RangeLimitsInclusion.GetHashCode();
         }
 
         /// <summary>

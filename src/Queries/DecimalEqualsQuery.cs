@@ -64,7 +64,7 @@ namespace Cyriren.SearchEngine.Queries
         public override int GetHashCode()
         {
             // Decimal hash follows value, so 1.0m and 1.00m hash alike and are equal.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ Value.GetHashCode();
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ Value.GetHashCode();
         }
 
         /// <summary>

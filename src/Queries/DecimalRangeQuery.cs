@@ -69,7 +69,7 @@ namespace Cyriren.SearchEngine.Queries
         /// <returns></returns>
         public override int GetHashCode()
         {
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ From.GetHashCode() ^ To.GetHashCode() ^ RangeLimitsInclusion.GetHashCode();
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ From.GetHashCode() ^ To.GetHashCode() ^ RangeLimitsInclusion.GetHashCode();
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace Cyriren.SearchEngine.Queries
         public override int GetHashCode()
         {
             // The Guid value and the token name both enter the hash; the name ignores case.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ Value.GetHashCode();
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ Value.GetHashCode();
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace Cyriren.SearchEngine.Queries
         {
             // The token name is hashed ignoring case, so names that differ only in case give the
             // same hash.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ TokenId.GetHashCode();
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ TokenId.GetHashCode();
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace Cyriren.SearchEngine.Queries
         public override int GetHashCode()
         {
             // Hash comes only from the name, ignoring case, in line with Equals.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase);
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace Cyriren.SearchEngine.Queries
         public override int GetHashCode()
         {
             // Hash comes only from the name, ignoring case.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase);
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace Cyriren.SearchEngine.Queries
         public override int GetHashCode()
         {
             // The token name is hashed ignoring case, matching Equals.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ Value.GetHashCode();
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ Value.GetHashCode();
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace Cyriren.SearchEngine.Queries
         public override int GetHashCode()
         {
             // The inclusion mode enters the hash, so [1,5] and (1,5) are different keys.
-            return _hashBase ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase) ^ From.GetHashCode() ^ To.GetHashCode() ^ RangeLimitsInclusion.GetHashCode();
+            return _hashBase ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase) ^ From.GetHashCode() ^ To.GetHashCode() ^ RangeLimitsInclusion.GetHashCode();
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 
 using static Cyriren.SearchEngine.Queries.StringToExpressionBuilder;
@@ -57,6 +58,11 @@ internal static class QueryParser
             {
                 case QueryPartType.Literal:
                     target.Enqueue(part);
+
+                    // A '!' directly before a literal applies to that literal alone.
+                    while (stack.Count > 0 && stack.Peek().Type == QueryPartType.Not)
+                        target.Enqueue(stack.Pop());
+
                     break;
 
                 case QueryPartType.OpenQuery:
@@ -77,7 +83,7 @@ internal static class QueryParser
 
                     // A '!' directly before a group is emitted as soon as that group closes, so it
                     // applies to the whole group.
-                    if (stack.Count > 0 && stack.Peek().Type == QueryPartType.Not)
+                    while (stack.Count > 0 && stack.Peek().Type == QueryPartType.Not)
                         target.Enqueue(stack.Pop());
 
                     break;
@@ -248,7 +254,7 @@ internal static class QueryParser
             value = value[..^1];
         }
 
-        if (decimal.TryParse(value, out decimal decimalValue))
+        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal decimalValue))
             return new DecimalEqualsQuery(name, decimalValue);
 
         throw new ArgumentException("Неизвестное выражение " + expression);
@@ -300,8 +306,8 @@ internal static class QueryParser
         if (to[^1] == 'm')
             to = to[..^1];
 
-        if (decimal.TryParse(from, out decimal decimalValue))
-            return new DecimalRangeQuery(name, decimalValue, decimal.Parse(to), inclusion);
+        if (decimal.TryParse(from, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal decimalValue))
+            return new DecimalRangeQuery(name, decimalValue, decimal.Parse(to, CultureInfo.InvariantCulture), inclusion);
 
         throw new ArgumentException("Неизвестное выражение " + expression);
     }

@@ -22,14 +22,14 @@ public sealed class StringEqualsQuery : Query
     }
 
     /// <summary>
-    /// Ordinal ignore-case hashing is paired with invariant-culture ignore-case Equals; the two
-    /// must stay consistent for hashing to hold.
+    /// Hashing and Equals both use the invariant culture ignoring case; the two must stay
+    /// consistent for hashing to hold.
     /// </summary>
     public override int GetHashCode()
     {
         return _hashBase
-                ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase)
-                ^ Value.GetHashCode(StringComparison.OrdinalIgnoreCase);
+                ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase)
+                ^ Value.GetHashCode(StringComparison.InvariantCultureIgnoreCase);
     }
 
     public override bool Equals(object? obj)

@@ -67,8 +67,8 @@ internal class StringToExpressionBuilder : IQueryVisitor
             {
                 string byteText = string.Empty;
 
-                // Without a closing ']' Peek returns -1 forever and this loop never ends.
-                while (reader.Peek() != ']')
+                // Without a closing ']' the code runs to the end of the text.
+                while (reader.Peek() != ']' && reader.Peek() != -1)
                     byteText += (char)reader.Read();
 
                 reader.Read();
@@ -254,13 +254,13 @@ internal class StringToExpressionBuilder : IQueryVisitor
         _builder.Append(Encode(query.TokenName));
         _builder.Append("==");
         // The 'm' suffix keeps a whole decimal like 5 from parsing back as a long.
-        _builder.Append(query.Value);
+        _builder.Append(query.Value.ToString(CultureInfo.InvariantCulture));
         _builder.Append('m');
     }
 
     public void Visit(DecimalRangeQuery query)
     {
-        _builder.Append(query.From);
+        _builder.Append(query.From.ToString(CultureInfo.InvariantCulture));
         _builder.Append('m');
 
         if (query.RangeLimitsInclusion == RangeLimitsInclusion.Excluded
@@ -289,7 +289,7 @@ internal class StringToExpressionBuilder : IQueryVisitor
             _builder.Append("<=");
         }
 
-        _builder.Append(query.To);
+        _builder.Append(query.To.ToString(CultureInfo.InvariantCulture));
         _builder.Append('m');
     }
 

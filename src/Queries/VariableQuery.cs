@@ -21,8 +21,8 @@ public sealed class VariableQuery : Query
     public override int GetHashCode()
     {
         return _hashBase
-                ^ TokenName.GetHashCode(StringComparison.OrdinalIgnoreCase)
-                ^ Variable.GetHashCode(StringComparison.OrdinalIgnoreCase);
+                ^ TokenName.GetHashCode(StringComparison.InvariantCultureIgnoreCase)
+                ^ Variable.GetHashCode(StringComparison.InvariantCultureIgnoreCase);
     }
 
     public override bool Equals(object? obj)

@@ -1,3 +1,6 @@
+using System.Globalization;
+using Cyriren.SearchEngine.Queries;
+
 namespace Cyriren.SearchEngine.Tests;
 
 public class QueryTests
@@ -29,10 +32,53 @@ public class QueryTests
     }
 
     [Fact]
+    public void NegationBindsToItsLiteralAndAnUnclosedCodeEndsTheText()
+    {
+        Assert.Equal(Query.Build(d => !(d["Color"] == "red") | d["Price"] == 5L), Query.Parse("!Color=='red'|Price==5"));
+        Assert.Throws<FormatException>(() => Query.Parse("Color=='[red'"));
+    }
+
+    [Fact]
+    public void DecimalsAreWrittenAndReadWithAPointUnderAnyCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var query = Query.Build(d => d["Weight"] == 1.5m & d["Weight"].ValueInRange(0.5m, 2.5m));
+            Assert.Equal("(Weight==1.5m&0.5m<=Weight<=2.5m)", query.ToString());
+            Assert.Equal(query, Query.Parse(query.ToString()));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void TermsAndQueriesThatAreEqualHashAlike()
+    {
+        Assert.Single(new TermsList("Sea", "sea"));
+        Assert.Single(new HashSet<Api.Term> { new() { Value = "Sea" }, new() { Value = "sea" } });
+        Assert.Empty((TermsList)Array.Empty<string>());
+        Assert.Single(new HashSet<Query> { Query.Build(d => d["Color"].FitToVariable("caf\u00e9")), Query.Build(d => d["Color"].FitToVariable("cafe\u0301")) });
+    }
+
+    [Fact]
     public void OpenRangesOnOneTokenMergeIntoOneRange()
     {
         var merged = Query.Build(d => d["Price"] >= 5L & d["Price"] < 10L);
         Assert.Equal(Query.Build(d => d["Price"].ValueInRange(5L, 10L, RangeLimitsInclusion.LeftIncludedRightExcluded)).ToString(), merged.ToString());
+    }
+
+    [Fact]
+    public void GroupsThatNeverOrAlwaysMatchKeepThatMeaningInAndOfOrGroups()
+    {
+        var never = !Query.AllwaysQuery;
+        var red = Query.Build(d => d["Color"] == "red");
+        Assert.Equal(never, Query.TransformToSimpleAndGroupsQuery(new OrQuery(never)));
+        Assert.Equal(never, Query.TransformToSimpleAndGroupsQuery(new AndQuery(red, new OrQuery(never))));
+        Assert.Equal(Query.AllwaysQuery, Query.TransformToSimpleAndGroupsQuery(new OrQuery(red, new AndQuery(Query.AllwaysQuery))));
     }
 
     [Fact]
