@@ -112,7 +112,7 @@ internal class HoldersToEntityMap : IEnumerable<int>
     /// <summary>
     /// True when this map holds no private holder entries.
     /// </summary>
-    public bool HasOnlyPublicHolder => _map is null;
+    public bool HasOnlyPublicHolder => _map is null || _map.Count == 0;
 
     /// <summary>Number of non-empty holder entries (public bucket + each private holder).</summary>
     public int Count => (_items?.Count > 0 ? 1 : 0) + (_map?.Count ?? 0);

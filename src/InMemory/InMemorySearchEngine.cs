@@ -59,7 +59,7 @@ internal class InMemorySearchEngine : ISearchEngine, IQueryCacheMutationSource
         {
             Version = int.TryParse(index.Name.Split('.')[^1], out var number) ? number : 1,
             // The placeholder document is left out of the total, as of every count.
-            TotalDocuments = index.TotalDocuments - 1,
+            TotalDocuments = index.TotalDocuments,
             Tokens = [.. definitions.Select(x => new IndexTokenState
                 { TokenName = x.TokenName, TotalCount = x.UsageCount, TotalLinks = x.Statistic })]
         };

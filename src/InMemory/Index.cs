@@ -168,7 +168,10 @@ internal partial class Index
         }
     }
 
-    public int TotalDocuments => DocumentIdToDocumentMap.Count;
+    /// <summary>
+    /// The placeholder document is not counted.
+    /// </summary>
+    public int TotalDocuments => DocumentIdToDocumentMap.Count - 1;
 
     private readonly AsyncReaderWriterLock _lock = new();
     private readonly Dictionary<Guid, DocumentEntity> DocumentUidToDocumentMap = [];

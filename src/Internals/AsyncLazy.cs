@@ -112,16 +112,19 @@ internal class AsyncLazy<T> : IDisposable, IAsyncDisposable
         _value = default;
     }
 
+    /// <summary>
+    /// A precomputed value has no semaphore to wait on and is disposed at once.
+    /// </summary>
     public async ValueTask DisposeAsync()
     {
-        await _semaphore!.WaitAsync();
+        await (_semaphore?.WaitAsync() ?? Task.CompletedTask);
         try
         {
             DisposeAndResetValue();
         }
         finally
         {
-            _semaphore.Release();
+            _semaphore?.Release();
         }
     }
 }

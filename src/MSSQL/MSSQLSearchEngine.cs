@@ -284,6 +284,8 @@ namespace Cyriren.SearchEngine.MSSQL
 						// The drop script for the current version is run, with errors ignored.
 						RunScript(scriptName, connection, cancellationToken, true);
 					});
+					// The next call creates the schema again.
+					_schemaVersion = 0;
 					connection.Close();
 				}
 				cancellationToken.ThrowIfCancellationRequested();
@@ -924,8 +926,8 @@ namespace Cyriren.SearchEngine.MSSQL
 					{
 						command.CommandType = CommandType.StoredProcedure;
 						command.CommandText = "[SearchEngine].[GetIndexInfo]";
-						// A prefix match, so every versioned index under this name is returned,
-						// along with any other name that starts with the same text.
+						// A prefix match, so every versioned index under this name is returned;
+						// rows of any other name that starts with the same text are skipped below.
 						command.AddStringParam("IndexName", indexName + "%");
 						command.AddBoolParam("ShowTokens", request.FullState);
 
@@ -939,6 +941,10 @@ namespace Cyriren.SearchEngine.MSSQL
 							{
 								// Index names with no numeric suffix count as version 1.
 								internalVersion = 1;
+							}
+							if (reader.GetString(0) != indexName && reader.GetString(0) != $"{indexName}.{internalVersion}")
+							{
+								continue;
 							}
 							long scheduledCount = Convert.ToInt64(reader["ScheduledCount"]);
 							long processedCount = Convert.ToInt64(reader["ProcessedCount"]);
@@ -961,6 +967,10 @@ namespace Cyriren.SearchEngine.MSSQL
 								{
 									internalVersion = 1;
 								}
+								if (reader.GetString(0) != indexName && reader.GetString(0) != $"{indexName}.{internalVersion}")
+								{
+									continue;
+								}
 								tokens.GetOrAdd(internalVersion, x => new List<IndexTokenState>()).Add(new IndexTokenState
 								{
 									TokenName = reader.GetString(1),
@@ -970,9 +980,8 @@ namespace Cyriren.SearchEngine.MSSQL
 							}
 							foreach (IndexVersionState v in versions)
 							{
-								// Every version must have token rows here, or the dictionary
-								// lookup throws.
-								tokens[v.Version].Sort((x, y) => x.TokenName.CompareTo(y.TokenName));
+								// A version with no token rows gets an empty list.
+								tokens.GetOrAdd(v.Version, x => new List<IndexTokenState>()).Sort((x, y) => x.TokenName.CompareTo(y.TokenName));
 								v.Tokens = tokens[v.Version].ToArray();
 							}
 						}
@@ -1820,9 +1829,8 @@ namespace Cyriren.SearchEngine.MSSQL
 			}
 			List<TokenResult> tokens = new List<TokenResult>();
 			string pattern = request.Pattern?.ToLower();
-			// A null Pattern makes this Split throw. Commas, semicolons and whitespace separate
-			// the terms.
-			string[] parts = pattern.Split(_shortPunctuation, StringSplitOptions.RemoveEmptyEntries);
+			// No Pattern gives no terms. Commas, semicolons and whitespace separate the terms.
+			string[] parts = (pattern ?? string.Empty).Split(_shortPunctuation, StringSplitOptions.RemoveEmptyEntries);
 			SearchTerms searchTerms = new SearchTerms(parts);
 			// One Count for all token names: the largest requested is sent.
 			int count = request.TokensRequests.Max(x => x.Count);

@@ -11,7 +11,7 @@ namespace System
             var r = self.CreateParameter();
             r.ParameterName = name.StartsWith("@") ? name : "@" + name;
             r.DbType = DbType.String;
-            r.Value = value;
+            r.Value = (object)value ?? DBNull.Value;
             self.Parameters.Add(r);
             return r;
         }
@@ -32,7 +32,7 @@ namespace System
             var r = self.CreateParameter();
             r.ParameterName = name.StartsWith("@") ? name : "@" + name;
             r.DbType = DbType.Int64;
-            r.Value = value;
+            r.Value = (object)value ?? DBNull.Value;
             self.Parameters.Add(r);
             return r;
         }
@@ -41,7 +41,7 @@ namespace System
             var r = self.CreateParameter();
             r.ParameterName = name.StartsWith("@") ? name : "@" + name;
             r.DbType = DbType.Int32;
-            r.Value = value;
+            r.Value = (object)value ?? DBNull.Value;
             self.Parameters.Add(r);
             return r;
         }
@@ -54,7 +54,7 @@ namespace System
             var r = self.CreateParameter();
             r.ParameterName = name.StartsWith("@") ? name : "@" + name;
             r.SqlDbType = SqlDbType.UniqueIdentifier;
-            r.Value = value;
+            r.Value = (object)value ?? DBNull.Value;
             self.Parameters.Add(r);
             return r;
         }
@@ -64,7 +64,7 @@ namespace System
             r.ParameterName = name.StartsWith("@") ? name : "@" + name;
             r.SqlDbType = SqlDbType.DateTime2;
             r.Size = 7;
-            r.Value = value;
+            r.Value = (object)value ?? DBNull.Value;
             self.Parameters.Add(r);
             return r;
         }

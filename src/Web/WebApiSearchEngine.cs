@@ -1,5 +1,6 @@
 using Cyriren.SearchEngine.Api;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Cyriren.SearchEngine.Web;
 
@@ -67,75 +68,75 @@ internal sealed class WebApiSearchEngine : ISearchEngine
         return _applicationName + "." + indexName.ToLower();
     }
 
+    /// <summary>
+    /// The JSON body of a request with its index name prefixed, so the same request can be sent
+    /// again.
+    /// </summary>
+    private JsonNode WithIndexName<T>(T request, string indexName)
+    {
+        JsonNode body = JsonSerializer.SerializeToNode(request)!;
+        body["IndexName"] = GetIndexName(indexName);
+        return body;
+    }
+
     public async Task<CreateIndexResponse> CreateIndex(CreateIndexRequest request, CancellationToken ct)
     {
-        // The caller's request object is changed in place: IndexName is replaced with the prefixed
-        // name, so sending the same request twice would prefix it twice.
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.Create, request, ct);
+        // The caller's request object is left as it is; only the body sent has the prefixed name.
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.Create, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<CreateIndexResponse>(response);
     }
 
     public async Task<DropIndexResponse> DropIndex(DropIndexRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.Drop, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.Drop, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<DropIndexResponse>(response);
     }
 
     public async Task<GetIndexStateResponse> GetIndexState(GetIndexStateRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.GetState, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.GetState, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<GetIndexStateResponse>(response);
     }
 
     public async Task<PutDocumentsResponse> PutDocuments(PutDocumentsRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.PutDocuments, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.PutDocuments, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<PutDocumentsResponse>(response);
     }
 
     public async Task<DeleteDocumentResponse> DeleteDocument(DeleteDocumentRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.DeleteDocument, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Index.DeleteDocument, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<DeleteDocumentResponse>(response);
     }
 
     public async Task<SearchDocumentsResponse> SearchDocuments(SearchDocumentsRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.Documents, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.Documents, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<SearchDocumentsResponse>(response);
     }
 
     public async Task<CountDocumentsResponse> CountDocuments(CountDocumentsRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.DocumentsCount, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.DocumentsCount, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<CountDocumentsResponse>(response);
     }
 
     public async Task<RankedSearchDocumentsResponse> RankedSearchDocuments(RankedSearchDocumentsRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.RankedDocuments, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.RankedDocuments, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<RankedSearchDocumentsResponse>(response);
     }
 
     public async Task<TokensByNamesResponse> TokensByNames(TokensByNamesRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.TokensByNames, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.TokensByNames, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<TokensByNamesResponse>(response);
     }
 
     public async Task<SearchTokensResponse> SearchTokens(SearchTokensRequest request, CancellationToken ct)
     {
-        request.IndexName = GetIndexName(request.IndexName);
-        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.SearchTokens, request, ct);
+        HttpResponseMessage response = await _httpClient.PostAsJsonAsync(Url.Search.SearchTokens, WithIndexName(request, request.IndexName), ct);
         return await HandleResponse<SearchTokensResponse>(response);
     }
 
