@@ -18,9 +18,8 @@ public abstract class DocumentDefinition<DOCUMENT> : IDocumentDefinition
 
     IEnumerable<ITokenDefinition> IDocumentDefinition.BuildTokenDefinitions()
     {
-        // TokenDefinitions is used in place, not copied, so each call appends component token
-        // definitions to it again and the result grows on repeated calls.
-        List<TokenDefinition<DOCUMENT>> tokenDefinitions = TokenDefinitions;
+        // A copy, so component token definitions are not added to TokenDefinitions on each call.
+        List<TokenDefinition<DOCUMENT>> tokenDefinitions = new List<TokenDefinition<DOCUMENT>>(TokenDefinitions);
 
         foreach (IComponentDefinition<DOCUMENT> component in ComponentDefinitions)
         {

@@ -44,13 +44,19 @@ public static class SearchEngine
 	public static long GenerateValueId(double? value)
 	{
 		if (value == null) return NullValueId;
+		// NaN, infinity and values past the decimal range have no decimal form; their own bits
+		// give the id.
+		if (!double.IsFinite(value.Value) || Math.Abs(value.Value) >= (double)decimal.MaxValue)
+			return ProtectId(BitConverter.DoubleToInt64Bits(value.Value));
 		// Routed through decimal so that float, double and decimal values that are equal give one
-		// id. The decimal cast throws for NaN, infinity and out-of-range values.
+		// id.
 		return GenerateValueId((decimal?)value.Value);
 	}
 	public static long GenerateValueId(float? value)
 	{
 		if (value == null) return NullValueId;
+		if (!float.IsFinite(value.Value) || Math.Abs(value.Value) >= (float)decimal.MaxValue)
+			return GenerateValueId((double?)value.Value);
 		return GenerateValueId((decimal?)value.Value);
 	}
 	public static long GenerateValueId(long? value)
@@ -82,9 +88,8 @@ public static class SearchEngine
 	public static long GenerateValueId<T>(T? value) where T : struct, Enum
 	{
 		if (value == null) return NullValueId;
-		// Enums are reduced to int. An enum with a long underlying type makes this unboxing cast
-		// throw.
-		return GenerateValueId((int)(object)value.Value);
+		// Enums of any underlying type are reduced to their number.
+		return GenerateValueId(Convert.ToInt64(value.Value));
 	}
 	public static long GenerateValueId(DateTime? value)
 	{

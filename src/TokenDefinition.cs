@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.InteropServices;
@@ -191,11 +192,14 @@ public class TokenDefinitionBuilder<T, DOCUMENT, PARENT> : TokenDefinitionBuilde
 						if (_indexNullValue)
 						{
 							hasNullValue = true;
+							// As for other values, holders of all null items are merged.
 							if (nullValueHolders == null)
 							{
-								// Only the first null occurrence supplies holders; holders on
-								// later null items are ignored.
 								nullValueHolders = item.Holders == null ? null : new HashSet<Guid>(item.Holders);
+							}
+							else if (item.Holders != null)
+							{
+								nullValueHolders.UnionWith(item.Holders);
 							}
 						}
 					}
@@ -453,14 +457,13 @@ public class TokenDefinitionBuilder<T, DOCUMENT, PARENT> : TokenDefinitionBuilde
 			// true becomes 1 and false becomes 0.
 			return x => x == null ? null : (bool)(object)x ? 1 : 0;
 		}
-		// Enum values are unboxed to int, so this assumes an int-backed enum.
+		// Enum values of any underlying type become their number.
 		if (typeof(T).IsEnum)
 		{
-			return x => x == null ? null : (int)(object)x;
+			return x => x == null ? null : Convert.ToInt64(x);
 		}
-		// For other types this returns a non-null delegate that always yields null, not a null
-		// delegate.
-		return x => null;
+		// Other types get no number extractor, so it does not count in BuildValueType.
+		return null;
 	}
 
 	private static Func<T, decimal?> BuildDefaultGetDecimalDelegate()
@@ -473,7 +476,7 @@ public class TokenDefinitionBuilder<T, DOCUMENT, PARENT> : TokenDefinitionBuilde
 			// OverflowException.
 			return x => x == null ? null : Convert.ToDecimal(x);
 		}
-		return x => null;
+		return null;
 	}
 
 	private static Func<T, Guid?> BuildDefaultGetGuidDelegate()
@@ -557,8 +560,8 @@ public class TokenDefinitionBuilder<T, DOCUMENT, PARENT> : TokenDefinitionBuilde
 		{
 			return TermsList.Empty;
 		}
-		// Handles DateTime and DateTimeOffset; anything else ends with an empty list.
-		DateTime? value = (v as DateTime?) ?? ((v as DateTimeOffset?)?.DateTime);
+		// Handles DateTime, DateTimeOffset and DateOnly; anything else ends with an empty list.
+		DateTime? value = (v as DateTime?) ?? ((v as DateTimeOffset?)?.DateTime) ?? (v as DateOnly?)?.ToDateTime(TimeOnly.MinValue);
 		if (value == null)
 		{
 			return TermsList.Empty;
@@ -592,8 +595,7 @@ public class TokenDefinitionBuilder<T, DOCUMENT, PARENT> : TokenDefinitionBuilde
 	}
 
 	/// <summary>
-	/// Gives both separators: 3.5 gives "3.5" and "3,5". Under a comma culture the first form
-	/// already has a comma, and both terms are then the same.
+	/// Gives both separators under any culture: 3.5 gives "3.5" and "3,5".
 	/// </summary>
 	private static TermsList GetDefultDecimalValueTerms(T v)
 	{
@@ -604,8 +606,8 @@ public class TokenDefinitionBuilder<T, DOCUMENT, PARENT> : TokenDefinitionBuilde
 		decimal value = Convert.ToDecimal(v);
 		return new List<Term>
 		{
-			value.ToString().ToTerm(TermSplitRule.Solid),
-			value.ToString().Replace('.', ',').ToTerm(TermSplitRule.Solid)
+			value.ToString(CultureInfo.InvariantCulture).ToTerm(TermSplitRule.Solid),
+			value.ToString(CultureInfo.InvariantCulture).Replace('.', ',').ToTerm(TermSplitRule.Solid)
 		};
 	}
 

@@ -39,7 +39,11 @@ public class DefinitionTests
         Assert.Equal(SearchEngine.GenerateValueId(2.5), SearchEngine.GenerateValueId(2.5m));
         Assert.NotEqual(SearchEngine.GenerateValueId("red"), SearchEngine.GenerateValueId("Red"));
         Assert.Equal(SearchEngine.GenerateValueId((string)null), SearchEngine.GenerateValueId((long?)null));
+        Assert.Equal(SearchEngine.GenerateValueId(2L), SearchEngine.GenerateValueId((Size?)Size.Large));
+        Assert.NotEqual(SearchEngine.GenerateValueId(double.NaN), SearchEngine.GenerateValueId(float.PositiveInfinity));
     }
+
+    private enum Size : long { Large = 2 }
 
     [Fact]
     public void DateHelpersGivePeriodBounds()

@@ -95,6 +95,25 @@ public class SearchIndexTests
         Assert.False(context.CheckDocument(order, Query.Build(d => d["Zip"] == "75002")));
     }
 
+    private enum Size : byte { Small = 1, Large = 2 }
+    private record Parcel(Guid Id, Size Size, Store Store, DateOnly Sent);
+
+    [Fact]
+    public async Task ByteEnumsClassesWithOneExtractorAndDateTermsAreIndexed()
+    {
+        var index = await SearchEngine.Providers.GetInMemoryProvider().SetupIndex(SearchEngine.DeclareIndex("parcels")
+            .Document<Parcel>().Id(x => x.Id)
+                .Token(x => x.Size).X
+                .Token(x => x.Store).String(x => x.City).X
+                .Token(x => x.Sent).IndexDefaultTerms().X
+            .X_document
+            .BuildIndexDefinition());
+        var parcel = new Parcel(Guid.NewGuid(), Size.Large, new Store { City = "Lyon" }, new DateOnly(2024, 8, 15));
+        await index.PutDocuments(new List<Parcel> { parcel, new(Guid.NewGuid(), Size.Small, new Store { City = "Nice" }, new DateOnly(2024, 9, 1)) });
+        var found = await index.GetSearchContext().SearchDocuments(d => d["Size"] == 2L & d["Store"] == "Lyon" & d["Sent"].ContainsText("15.08.2024"));
+        Assert.Equal([parcel.Id], found.Select(x => x.DocumentId));
+    }
+
     [Fact]
     public async Task RemoveDocumentsAndChangeHolders()
     {
