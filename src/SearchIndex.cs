@@ -18,7 +18,7 @@ internal sealed class SearchIndex : ISearchIndex
     internal SearchIndex(SearchIndexDefinition definition, Api.ISearchEngine engine, ISearchEngineOptions options)
     {
         _definition = definition;
-        // Built once: a document definition appends its component definitions on every call.
+        // Built once, for Setup and every context call.
         _tokenDefinitions = [.. ((ISearchIndexDefinition)definition).BuildTokenDefinitions()];
         TokenDefinitions = new TokenDefinitionList(_tokenDefinitions);
         TokenNames = [.. _tokenDefinitions.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase)];

@@ -58,7 +58,6 @@ internal class InMemorySearchEngine : ISearchEngine, IQueryCacheMutationSource
         var version = new IndexVersionState
         {
             Version = int.TryParse(index.Name.Split('.')[^1], out var number) ? number : 1,
-            // The placeholder document is left out of the total, as of every count.
             TotalDocuments = index.TotalDocuments,
             Tokens = [.. definitions.Select(x => new IndexTokenState
                 { TokenName = x.TokenName, TotalCount = x.UsageCount, TotalLinks = x.Statistic })]
