@@ -1037,15 +1037,14 @@ internal partial class Index
     private HashSet<int> SearchDocuments(Query? query, int[] holders)
     {
         query = query == null ? null : ScalarStorage.Normalize(query);
-        var wellKnownDocument = WellKnownDocumentId;
         if (query == null)
         {
             var allDocuments = GetQueryResult(Query.AllwaysQuery, holders);
-            allDocuments.Remove(wellKnownDocument);
+            allDocuments.Remove(WellKnownDocumentId);
             return allDocuments;
         }
         var documents = GetQueryResult(query, holders);
-        documents.Remove(wellKnownDocument);
+        documents.Remove(WellKnownDocumentId);
         return documents;
     }
 
