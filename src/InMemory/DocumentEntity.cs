@@ -2,8 +2,8 @@ namespace Cyriren.SearchEngine.InMemory;
 
 internal class DocumentEntity
 {
-    /// <summary>Well-known holder id that stands for the public holder.</summary>
-    public static readonly int WellKnownDocumentId = 1;
+    /// <summary>Internal holder id that stands for the public holder.</summary>
+    public static readonly int PublicHolderId = 1;
 
     public int Id { get; init; }
 
@@ -20,7 +20,7 @@ internal class DocumentEntity
 
     private HoldersToEntityMap? _holderTokenMap;
     /// <summary>
-    /// Token ids per holder; the well-known id holds the public tokens.
+    /// Token ids per holder; the public holder id holds the public tokens.
     /// </summary>
     public HoldersToEntityMap HolderTokenMap => _holderTokenMap ??= new();
 

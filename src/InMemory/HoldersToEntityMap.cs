@@ -13,7 +13,7 @@ internal class HoldersToEntityMap : IEnumerable<int>
 
     public HashSet<int> GetOrAdd(int holder)
     {
-        if (holder == DocumentEntity.WellKnownDocumentId)
+        if (holder == DocumentEntity.PublicHolderId)
         {
             // The public set is kept even when empty; Remove only clears it.
             return _items ??= [];
@@ -27,11 +27,11 @@ internal class HoldersToEntityMap : IEnumerable<int>
         }
     }
 
-    public HashSet<int>? Get(int holder) => holder == DocumentEntity.WellKnownDocumentId ? _items : _map?.GetValueOrDefault(holder);
+    public HashSet<int>? Get(int holder) => holder == DocumentEntity.PublicHolderId ? _items : _map?.GetValueOrDefault(holder);
 
     public bool Remove(int holder)
     {
-        if (holder == DocumentEntity.WellKnownDocumentId)
+        if (holder == DocumentEntity.PublicHolderId)
         {
             _items?.Clear();
             // Removing the public holder always reports true, even if it held nothing.
@@ -42,16 +42,16 @@ internal class HoldersToEntityMap : IEnumerable<int>
 
     public bool RemoveItem(int holder, int item)
     {
-        var items = holder == DocumentEntity.WellKnownDocumentId ? _items : _map?.GetValueOrDefault(holder);
+        var items = holder == DocumentEntity.PublicHolderId ? _items : _map?.GetValueOrDefault(holder);
         if (items is null || !items.Remove(item))
             return false;
         // Non-public empty holders are removed entirely.
-        if (items.Count == 0 && holder != DocumentEntity.WellKnownDocumentId) _map?.Remove(holder);
+        if (items.Count == 0 && holder != DocumentEntity.PublicHolderId) _map?.Remove(holder);
         return true;
     }
 
     public HashSet<int>? GetValueOrDefault(int holder)
-        => holder == DocumentEntity.WellKnownDocumentId ? _items : _map?.GetValueOrDefault(holder);
+        => holder == DocumentEntity.PublicHolderId ? _items : _map?.GetValueOrDefault(holder);
 
     /// <summary>
     /// The public holder is listed first and only when its set is non-empty; private holders follow
@@ -84,7 +84,7 @@ internal class HoldersToEntityMap : IEnumerable<int>
             if (_publicPending)
             {
                 _publicPending = false;
-                Current = DocumentEntity.WellKnownDocumentId;
+                Current = DocumentEntity.PublicHolderId;
                 return true;
             }
             if (!_hasMap || !_entries.MoveNext()) return false;
@@ -103,7 +103,7 @@ internal class HoldersToEntityMap : IEnumerable<int>
     {
         get
         {
-            if (holder == DocumentEntity.WellKnownDocumentId) return _items ?? (IReadOnlyCollection<int>)[];
+            if (holder == DocumentEntity.PublicHolderId) return _items ?? (IReadOnlyCollection<int>)[];
             // Absent holders yield an empty collection.
             return _map is not null && _map.TryGetValue(holder, out var o) ? o : (IReadOnlyCollection<int>)[];
         }

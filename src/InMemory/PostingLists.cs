@@ -168,7 +168,7 @@ namespace Cyriren.SearchEngine.InMemory{
         /// <summary>
         /// The holder id that selects the public slot; every other id is stored in the dictionary.
         /// </summary>
-        private const int EMPTY = 1;
+        private const int PublicHolderId = 1;
 
         private IReadOnlyCollection<int> _public;
         private Dictionary<int, IReadOnlyCollection<int>> _private;
@@ -180,7 +180,7 @@ namespace Cyriren.SearchEngine.InMemory{
 
         public IReadOnlyCollection<int> GetValueOrDefault(int holder)
         {
-            return holder == EMPTY ? _public : _private?.GetValueOrDefault(holder);
+            return holder == PublicHolderId ? _public : _private?.GetValueOrDefault(holder);
         }
 
         public bool Add(int holder, int document)
@@ -211,7 +211,7 @@ namespace Cyriren.SearchEngine.InMemory{
                 entry = new[] { document };
             }
 
-            if (holder == EMPTY)
+            if (holder == PublicHolderId)
             {
                 _public = entry;
             }
@@ -259,7 +259,7 @@ namespace Cyriren.SearchEngine.InMemory{
 
         public bool Remove(int holder)
         {
-            if (holder == EMPTY)
+            if (holder == PublicHolderId)
             {
                 var existed = _public is not null;
                 _public = null;
@@ -271,7 +271,7 @@ namespace Cyriren.SearchEngine.InMemory{
 
         public Enumerator GetEnumerator()
         {
-            // Yields holder ids only; the public holder is reported as EMPTY before the dictionary
+            // Yields holder ids only; the public holder is reported as PublicHolderId before the dictionary
             // keys.
             return new Enumerator(_public is not null, _private);
         }
@@ -297,7 +297,7 @@ namespace Cyriren.SearchEngine.InMemory{
                 if (_publicPending)
                 {
                     _publicPending = false;
-                    Current = EMPTY;
+                    Current = PublicHolderId;
                     return true;
                 }
 
