@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace Cyriren.SearchEngine.EngineMigraion;
 using Cyriren.SearchEngine.Api;
 
-/// <summary>Primary-authoritative migration dispatcher. Write paths are serialised until primary commits; queue entries record lamport sequence so later whole-document writes can safely supersede obsolete slave writes, and the background task applies the same stream to the legacy engine.</summary>
+/// <summary>Primary-authoritative migration dispatcher. Write paths are serialised until primary commits; queue entries record lamport sequence so later whole-document writes can safely supersede obsolete legacy writes, and the background task applies the same stream to the legacy engine.</summary>
 internal sealed class MigrationEngine : ISearchEngine, IAsyncDisposable
 {
     private sealed class Command(
@@ -315,12 +315,12 @@ internal sealed class MigrationEngine : ISearchEngine, IAsyncDisposable
             reserved = true;
             // Each engine gets its own deep copy. Later supersede trimming of the queued request
             // therefore never touches the caller's object or the request sent to the primary.
-            TRequest slaveRequest = clone(request);
-            TRequest primaryRequest = clone(slaveRequest);
+            TRequest legacyRequest = clone(request);
+            TRequest primaryRequest = clone(legacyRequest);
             // The sequence is taken before _accepted is incremented. This is safe only because
             // _writes admits one writer at a time. The legacy replay ignores the caller's token
             // because the primary has already committed.
-            Command command = new(_accepted + 1, operation, index, slaveRequest, bytes, () => apply(legacy, slaveRequest, CancellationToken.None));
+            Command command = new(_accepted + 1, operation, index, legacyRequest, bytes, () => apply(legacy, legacyRequest, CancellationToken.None));
             ct.ThrowIfCancellationRequested();
             T result;
             try
