@@ -6,14 +6,14 @@ namespace Cyriren.SearchEngine.InMemory{
     using System.Runtime.CompilerServices;
 
     /// <summary>
-    /// Set of document ids for one token. A single document is kept as a
-    /// plain int; a second distinct document promotes the list to a HashSet,
-    /// which is kept even when it shrinks back to one document.
+    /// Set of token ids under one key (a term or a value). A single id is kept as a
+    /// plain int; a second distinct id promotes the list to a HashSet,
+    /// which is kept even when it shrinks back to one id.
     /// </summary>
     internal struct TokenPostingList : IEnumerable<int>
     {
         // Two states:
-        //   - _many null: _hasSingle tells whether _single holds a document.
+        //   - _many null: _hasSingle tells whether _single holds an id.
         //   - _many set:  _hasSingle is unused; the HashSet is the set.
         private int _single;
         private bool _hasSingle;
@@ -32,7 +32,7 @@ namespace Cyriren.SearchEngine.InMemory{
         public int Count => _many?.Count ?? (_hasSingle ? 1 : 0);
 
         /// <summary>
-        /// Duplicate adds are ignored in every state, so Count counts distinct documents.
+        /// Duplicate adds are ignored in every state, so Count counts distinct ids.
         /// </summary>
         public void Add(int token)
         {
@@ -49,10 +49,10 @@ namespace Cyriren.SearchEngine.InMemory{
                 return;
             }
 
-            // The same document added again while single changes nothing.
+            // The same id added again while single changes nothing.
             if (_single != token)
             {
-                // Second distinct document: promote to the HashSet.
+                // Second distinct id: promote to the HashSet.
                 _many = new HashSet<int> { _single, token };
                 // Cleared so the enumerator, which yields _single whenever this flag is set, does
                 // not also report the old single value.
@@ -105,7 +105,7 @@ namespace Cyriren.SearchEngine.InMemory{
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         /// <summary>
-        /// Yields the single document first when present, then every HashSet member; at most one of
+        /// Yields the single id first when present, then every HashSet member; at most one of
         /// the two sources is non-empty.
         /// </summary>
         public struct Enumerator : IEnumerator<int>
