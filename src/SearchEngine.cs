@@ -148,7 +148,7 @@ public static class SearchEngine
 		// keeps the multiplier small: for −1 it is 3.
 		if (valueId <= int.MaxValue && valueId >= int.MinValue)
 		{
-			var result = long.MaxValue - (long)int.MaxValue * (4 + (valueId % _diffuse));
+			var result = long.MaxValue - int.MaxValue * (4 + (valueId % _diffuse));
 			result += valueId;
 			return result;
 		}

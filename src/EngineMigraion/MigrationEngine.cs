@@ -44,7 +44,7 @@ internal sealed class MigrationEngine : ISearchEngine, IAsyncDisposable
     {
         PutDocumentsRequest r => r.Documents.Select(d => d.Id),
         PatchDocumentsRequest r => r.DocumentsPatches.Select(d => d.Id),
-        DeleteDocumentsRequest r => (IEnumerable<Guid>)r.DocumentIds,
+        DeleteDocumentsRequest r => r.DocumentIds,
         DeleteDocumentRequest r => [r.DocumentId],
         _ => throw new ArgumentException("Unknown migration command.")
     };

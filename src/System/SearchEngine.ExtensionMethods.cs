@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -25,9 +24,9 @@ public static class SearchEngineExtensionMethods {
 	/// Помещает документы в индекс.
 	/// </summary>
 	public static Task PutDocuments<T>(this ISearchIndex self, IEnumerable<T> documents, CancellationToken cancellationToken = default) {
-		// Casting through non-generic IEnumerable boxes value-type elements so any T fits the
+		// Cast<object> boxes value-type elements so any T fits the
 		// object[] request; null items are passed through unchanged, unlike PutDocument.
-		return self.PutDocuments(new PutDocumentsRequest { Documents = ((IEnumerable)documents).Cast<object>().ToArray() }, cancellationToken);
+		return self.PutDocuments(new PutDocumentsRequest { Documents = documents.Cast<object>().ToArray() }, cancellationToken);
 	}
 
 	/// <summary>
@@ -62,7 +61,7 @@ public static class SearchEngineExtensionMethods {
 	/// Немедленно помещает документы в индекс.
 	/// </summary>
 	public static Task PutDocumentsImmediately<T>(this ISearchIndex self, IEnumerable<T> documents, CancellationToken cancellationToken = default) {
-		return self.PutDocuments(new PutDocumentsRequest { Documents = ((IEnumerable)documents).Cast<object>().ToArray(), Immediately = true }, cancellationToken);
+		return self.PutDocuments(new PutDocumentsRequest { Documents = documents.Cast<object>().ToArray(), Immediately = true }, cancellationToken);
 	}
 
 	/// <summary>
